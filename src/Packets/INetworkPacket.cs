@@ -1,0 +1,11 @@
+namespace SimpleUdpMediaClient.Packets
+{
+    public interface INetworkPacket
+    {
+        byte[] GetBytes(long sequence);
+
+        byte[] GetBytes();
+
+        void FromBytes(byte[] packetBytes);
+    }
+}
