@@ -475,7 +475,7 @@ namespace SimpleUdpMediaClient
                 c.FromBytes(data);
                 if (c.TargetGuid != null && c.TargetGuid.Length > 0 && c.SourceGuid != null && c.SourceGuid.Length > 0)
                 {
-                    if (c.Sequence > minSequence && ControlPacketReceivedEvent != null) ControlPacketReceivedEvent(this, c);
+                    if (c.Sequence >= minSequence && ControlPacketReceivedEvent != null) ControlPacketReceivedEvent(this, c);
                 }
             }
             catch (ArgumentException)
