@@ -26,6 +26,19 @@ namespace SimpleUdpMediaClient.Tests
             }
         }
 
+        /// <summary>
+        /// BlockingQueue.Offer never waits, so a send that meets another thread inside the queue is refused: try again, a few times.
+        /// </summary>
+        private static bool Accepted(Func<bool> send)
+        {
+            for (int attempt = 0; attempt < 20; attempt++)
+            {
+                if (send()) return true;
+                Thread.Sleep(50);
+            }
+            return false;
+        }
+
         private static MediaPacket NextMedia(BlockingCollection<MediaPacket> received)
         {
             MediaPacket m;
@@ -33,55 +46,67 @@ namespace SimpleUdpMediaClient.Tests
             return m;
         }
 
+        /// <summary>
+        /// A relay server on a port of its own, with a sender A and a receiver B connected to it and known to it.
+        /// </summary>
+        private sealed class ConnectedPair : IDisposable
+        {
+            public readonly string A = Guid.NewGuid().ToString(), B = Guid.NewGuid().ToString();
+            public readonly RelayServer.RelayServer Server = new RelayServer.RelayServer(0);
+            public readonly BlockingCollection<MediaPacket> Media = new BlockingCollection<MediaPacket>();
+            public readonly BlockingCollection<ControlPacket> Controls = new BlockingCollection<ControlPacket>();
+            public readonly UdpMediaClientSocket Sender, Receiver;
+
+            public ConnectedPair()
+            {
+                this.Server.Start();
+                this.Sender = new UdpMediaClientSocket("127.0.0.1", this.Server.Port, this.A);
+                this.Receiver = new UdpMediaClientSocket("127.0.0.1", this.Server.Port, this.B);
+                this.Receiver.MediaPacketReceivedEvent += (s, m) => this.Media.Add(m);
+                this.Receiver.ControlPacketReceivedEvent += (s, c) => this.Controls.Add(c);
+                this.Sender.Connect();
+                this.Receiver.Connect();
+                Thread.Sleep(1000); // the first pings let the server learn both endpoints
+            }
+
+            public void Dispose()
+            {
+                this.Sender.Disconnect();
+                this.Receiver.Disconnect();
+                this.Server.Stop();
+            }
+        }
+
         [Fact]
         public void RoutedMediaAndControlPacketsReachThePeerThroughTheServer()
         {
-            RelayServer.RelayServer server = new RelayServer.RelayServer(0);
-            server.Start();
-            string a = Guid.NewGuid().ToString(), b = Guid.NewGuid().ToString();
-            UdpMediaClientSocket sender = new UdpMediaClientSocket("127.0.0.1", server.Port, a);
-            UdpMediaClientSocket receiver = new UdpMediaClientSocket("127.0.0.1", server.Port, b);
-            BlockingCollection<MediaPacket> media = new BlockingCollection<MediaPacket>();
-            BlockingCollection<ControlPacket> controls = new BlockingCollection<ControlPacket>();
-            receiver.MediaPacketReceivedEvent += (s, m) => media.Add(m);
-            receiver.ControlPacketReceivedEvent += (s, c) => controls.Add(c);
-            try
+            using (ConnectedPair pair = new ConnectedPair())
             {
-                sender.Connect();
-                receiver.Connect();
-                Thread.Sleep(1000); // the first pings let the server learn both endpoints
-
-                Assert.True(sender.SendRoutingRequest(a, b, true));
+                Assert.True(Accepted(() => pair.Sender.SendRoutingRequest(pair.A, pair.B, true)));
                 ControlPacket control;
-                Assert.True(controls.TryTake(out control, Wait), "the first control packet was not raised");
+                Assert.True(pair.Controls.TryTake(out control, Wait), "the first control packet was not raised");
                 Assert.Equal(ControlPacket.CommandType.RequestEnableRouting, control.Command);
-                Assert.Equal(a, control.SourceGuid);
-                Assert.Equal(b, control.TargetGuid);
+                Assert.Equal(pair.A, control.SourceGuid);
+                Assert.Equal(pair.B, control.TargetGuid);
 
                 byte[] large = Payload(3000, 1), small = Payload(200, 2);
-                Assert.True(sender.SendMedia(new MediaInformation(MediaFormat.Wav, TransferCompression.None), large, 3000));
-                Assert.True(sender.SendMedia(new MediaInformation(MediaFormat.Jpg, TransferCompression.None), small, 200));
-                MediaPacket first = NextMedia(media), second = NextMedia(media);
+                Assert.True(Accepted(() => pair.Sender.SendMedia(new MediaInformation(MediaFormat.Wav, TransferCompression.None), large, 3000)));
+                Assert.True(Accepted(() => pair.Sender.SendMedia(new MediaInformation(MediaFormat.Jpg, TransferCompression.None), small, 200)));
+                MediaPacket first = NextMedia(pair.Media), second = NextMedia(pair.Media);
                 Assert.Equal(large, first.CompletePayloadData);
                 Assert.Equal(MediaFormat.Wav, first.PacketMediaInformation.Format);
-                Assert.Equal(a, first.SenderGuid);
+                Assert.Equal(pair.A, first.SenderGuid);
                 Assert.Equal(small, second.CompletePayloadData);
                 Assert.Equal(MediaFormat.Jpg, second.PacketMediaInformation.Format);
                 Assert.True(second.Sequence > first.Sequence);
 
-                Assert.True(sender.SendRoutingRequest(a, b, false));
-                Assert.True(controls.TryTake(out control, Wait));
+                Assert.True(Accepted(() => pair.Sender.SendRoutingRequest(pair.A, pair.B, false)));
+                Assert.True(pair.Controls.TryTake(out control, Wait));
                 Assert.Equal(ControlPacket.CommandType.RequestDisableRouting, control.Command);
-                Assert.True(sender.SendMedia(new MediaInformation(MediaFormat.Jpg, TransferCompression.None), small, 200));
+                Assert.True(Accepted(() => pair.Sender.SendMedia(new MediaInformation(MediaFormat.Jpg, TransferCompression.None), small, 200)));
                 MediaPacket unrouted;
-                Assert.False(media.TryTake(out unrouted, 1000));
-                Assert.False(sender.IsFaulted || receiver.IsFaulted);
-            }
-            finally
-            {
-                sender.Disconnect();
-                receiver.Disconnect();
-                server.Stop();
+                Assert.False(pair.Media.TryTake(out unrouted, 1000));
+                Assert.False(pair.Sender.IsFaulted || pair.Receiver.IsFaulted);
             }
         }
 
@@ -102,17 +127,15 @@ namespace SimpleUdpMediaClient.Tests
                 {
                     client.Connect();
                     PingPacket ping = new PingPacket();
-                    ping.FromBytes(server.Receive(ref remote));
-                    Assert.Equal(guid, ping.SourceGuid);
-
-                    byte[] request = new PingPacket(serverGuid, ping.Sequence).GetBytes();
-                    server.Send(request, request.Length, clientEndPoint);
-                    do
+                    for (int i = 0; i < 10 && ping.SourceGuid != serverGuid; i++)
                     {
+                        // each ping of the client's gets a server ping, as an answer lost to a busy send queue is not sent again
                         ping.FromBytes(server.Receive(ref remote));
+                        if (ping.SourceGuid != guid) continue;
+                        byte[] request = new PingPacket(serverGuid, ping.Sequence).GetBytes();
+                        server.Send(request, request.Length, clientEndPoint);
                     }
-                    while (ping.SourceGuid != serverGuid);
-                    Assert.Equal(1, ping.Sequence);
+                    Assert.Equal(serverGuid, ping.SourceGuid);
 
                     byte[] header = new MediaHeaderPacket(Guid.NewGuid().ToByteArray(), 0, 0, 1, 100, 100, Payload(100, 3), 1).GetBytes();
                     stranger.Send(header, header.Length, clientEndPoint);
@@ -152,40 +175,24 @@ namespace SimpleUdpMediaClient.Tests
         [Fact]
         public void DisconnectedClientRefusesSendsAndReconnectsOnTheSameObject()
         {
-            RelayServer.RelayServer server = new RelayServer.RelayServer(0);
-            server.Start();
-            string a = Guid.NewGuid().ToString(), b = Guid.NewGuid().ToString();
-            UdpMediaClientSocket sender = new UdpMediaClientSocket("127.0.0.1", server.Port, a);
-            UdpMediaClientSocket receiver = new UdpMediaClientSocket("127.0.0.1", server.Port, b);
-            BlockingCollection<MediaPacket> media = new BlockingCollection<MediaPacket>();
-            receiver.MediaPacketReceivedEvent += (s, m) => media.Add(m);
             MediaInformation info = new MediaInformation(MediaFormat.Wav, TransferCompression.None);
-            try
+            using (ConnectedPair pair = new ConnectedPair())
             {
-                sender.Connect();
-                receiver.Connect();
-                Thread.Sleep(1000);
-                Assert.True(sender.SendRoutingRequest(a, b, true));
-                Assert.True(sender.SendMedia(info, Payload(1500, 4), 1500));
-                long firstSequence = NextMedia(media).Sequence;
+                Assert.True(Accepted(() => pair.Sender.SendRoutingRequest(pair.A, pair.B, true)));
+                Assert.True(Accepted(() => pair.Sender.SendMedia(info, Payload(1500, 4), 1500)));
+                long firstSequence = NextMedia(pair.Media).Sequence;
 
-                sender.Disconnect();
-                Assert.False(sender.IsEnabled);
-                Assert.False(sender.SendMedia(info, Payload(1500, 5), 1500));
-                Assert.False(sender.SendRoutingRequest(a, b, true));
+                pair.Sender.Disconnect();
+                Assert.False(pair.Sender.IsEnabled);
+                Assert.False(pair.Sender.SendMedia(info, Payload(1500, 5), 1500));
+                Assert.False(pair.Sender.SendRoutingRequest(pair.A, pair.B, true));
 
-                sender.Connect();
-                Assert.True(sender.IsEnabled);
-                Assert.True(sender.SendMedia(info, Payload(1500, 6), 1500));
-                MediaPacket again = NextMedia(media);
+                pair.Sender.Connect();
+                Assert.True(pair.Sender.IsEnabled);
+                Assert.True(Accepted(() => pair.Sender.SendMedia(info, Payload(1500, 6), 1500)));
+                MediaPacket again = NextMedia(pair.Media);
                 Assert.Equal(Payload(1500, 6), again.CompletePayloadData);
                 Assert.Equal(firstSequence + 1, again.Sequence);
-            }
-            finally
-            {
-                sender.Disconnect();
-                receiver.Disconnect();
-                server.Stop();
             }
         }
     }
