@@ -54,12 +54,14 @@ namespace SimpleUdpMediaClient.Example
             }
 
             DateTime deadline = DateTime.Now.AddSeconds(10);
+            MediaPacket[] arrived;
             lock (received)
             {
                 while (received.Count < accepted.Count && DateTime.Now < deadline) Monitor.Wait(received, deadline - DateTime.Now);
+                arrived = received.OrderBy(m => m.Sequence).ToArray(); // media arriving late must not change the list being read
             }
-            bool allBack = received.Count == accepted.Count;
-            foreach (MediaPacket m in received.OrderBy(m => m.Sequence))
+            bool allBack = arrived.Length == accepted.Count;
+            foreach (MediaPacket m in arrived)
             {
                 bool equal = m.Sequence >= 1 && m.Sequence <= accepted.Count && m.CompletePayloadData.SequenceEqual(accepted[(int)m.Sequence - 1]);
                 allBack &= equal;
