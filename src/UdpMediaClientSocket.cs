@@ -153,8 +153,8 @@ namespace SimpleUdpMediaClient
             {
                 if (!enabled)
                 {
-                    InitializeVariables();
                     InitializeUnderlayingSocket();
+                    InitializeVariables();
                     SetActive();
                 }
             }
@@ -250,7 +250,10 @@ namespace SimpleUdpMediaClient
         private void InitializeNewSocketSendEventArgs()
         {
             if (socketSendEventArgs != null)
+            {
                 socketSendEventArgs.Completed -= new EventHandler<SocketAsyncEventArgs>(SendFinishedHandler);
+                socketSendEventArgs.Dispose();
+            }
             socketSendEventArgs = new SocketAsyncEventArgs();
             socketSendEventArgs.RemoteEndPoint = new IPEndPoint(IPAddress.Parse(address), remotePort);
             socketSendEventArgs.Completed += new EventHandler<SocketAsyncEventArgs>(SendFinishedHandler);
@@ -259,7 +262,10 @@ namespace SimpleUdpMediaClient
         private void InitializeNewSocketReceiveEventArgs()
         {
             if (socketReceiveEventArgs != null)
+            {
                 socketReceiveEventArgs.Completed -= new EventHandler<SocketAsyncEventArgs>(ReceiveFinishedHandler);
+                socketReceiveEventArgs.Dispose();
+            }
             socketReceiveEventArgs = new SocketAsyncEventArgs();
             socketReceiveEventArgs.RemoteEndPoint = new IPEndPoint(IPAddress.Any, remotePort);
             socketReceiveEventArgs.SetBuffer(new byte[receiveBufferLength], 0, receiveBufferLength);
@@ -467,7 +473,7 @@ namespace SimpleUdpMediaClient
         {
             try
             {
-                if (data.Length < 42)
+                if (data.Length < 42 || !IsFromServerEndPoint())
                 {
                     return;
                 }
@@ -596,7 +602,9 @@ namespace SimpleUdpMediaClient
                         {
                             try
                             {
-                                socket.SendToAsync(socketSendEventArgs);
+                                //a send that completes at once raises no Completed: run the handler on the pool as Completed does, as its Disable aborts this thread
+                                if (!socket.SendToAsync(socketSendEventArgs))
+                                    ThreadPool.QueueUserWorkItem(delegate(object args) { SendFinishedHandler(socket, (SocketAsyncEventArgs)args); }, socketSendEventArgs);
                             }
                             catch (ObjectDisposedException)
                             {
@@ -633,7 +641,9 @@ namespace SimpleUdpMediaClient
                     {
                         try
                         {
-                            socket.ReceiveFromAsync(socketReceiveEventArgs);
+                            //as with sends, a receive that completes at once raises no Completed
+                            if (!socket.ReceiveFromAsync(socketReceiveEventArgs))
+                                ThreadPool.QueueUserWorkItem(delegate(object args) { ReceiveFinishedHandler(socket, (SocketAsyncEventArgs)args); }, socketReceiveEventArgs);
                         }
                         catch (ObjectDisposedException)
                         {

@@ -111,7 +111,7 @@ namespace SimpleUdpMediaClient.Tests
         }
 
         [Fact]
-        public void ServerPingsAreAnsweredAndMediaFromOtherEndpointsDropped()
+        public void BusyLocalPortFailsConnectThenServerPingsAreAnsweredAndPacketsFromOtherEndpointsDropped()
         {
             string guid = Guid.NewGuid().ToString(), serverGuid = Guid.NewGuid().ToString();
             int clientPort = FreePort();
@@ -121,10 +121,20 @@ namespace SimpleUdpMediaClient.Tests
                 server.Client.ReceiveTimeout = 5000;
                 UdpMediaClientSocket client = new UdpMediaClientSocket("127.0.0.1", ((IPEndPoint)server.Client.LocalEndPoint).Port, clientPort, guid, 1024);
                 BlockingCollection<MediaPacket> media = new BlockingCollection<MediaPacket>();
+                BlockingCollection<ControlPacket> controls = new BlockingCollection<ControlPacket>();
                 client.MediaPacketReceivedEvent += (s, m) => media.Add(m);
+                client.ControlPacketReceivedEvent += (s, c) => controls.Add(c);
                 IPEndPoint clientEndPoint = new IPEndPoint(IPAddress.Loopback, clientPort), remote = null;
                 try
                 {
+                    using (UdpClient occupant = new UdpClient(AddressFamily.InterNetwork))
+                    {
+                        // Mono lets sockets share a port unless one of them refuses address reuse
+                        occupant.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
+                        occupant.Client.Bind(new IPEndPoint(IPAddress.Loopback, clientPort));
+                        Assert.Throws<SocketException>(() => client.Connect());
+                        Assert.False(client.IsEnabled);
+                    }
                     client.Connect();
                     PingPacket ping = new PingPacket();
                     for (int i = 0; i < 10 && ping.SourceGuid != serverGuid; i++)
@@ -138,11 +148,17 @@ namespace SimpleUdpMediaClient.Tests
                     Assert.Equal(serverGuid, ping.SourceGuid);
 
                     byte[] header = new MediaHeaderPacket(Guid.NewGuid().ToByteArray(), 0, 0, 1, 100, 100, Payload(100, 3), 1).GetBytes();
+                    byte[] control = new ControlPacket(serverGuid, guid, ControlPacket.CommandType.RequestEnableRouting, 1).GetBytes();
                     stranger.Send(header, header.Length, clientEndPoint);
+                    stranger.Send(control, control.Length, clientEndPoint);
                     MediaPacket m;
+                    ControlPacket c;
                     Assert.False(media.TryTake(out m, 1000));
+                    Assert.Empty(controls);
                     server.Send(header, header.Length, clientEndPoint);
                     Assert.Equal(Payload(100, 3), NextMedia(media).CompletePayloadData);
+                    server.Send(control, control.Length, clientEndPoint);
+                    Assert.True(controls.TryTake(out c, Wait), "the server's control packet was not raised");
                 }
                 finally
                 {
