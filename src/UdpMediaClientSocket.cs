@@ -366,7 +366,7 @@ namespace SimpleUdpMediaClient
         {
             try
             {
-                if (data.Length < 41 || !IsFromServerEndPoint())
+                if (data.Length < MediaHeaderPacket.HeaderLengthInOctets || !IsFromServerEndPoint())
                 {
                     return;
                 }
@@ -431,7 +431,7 @@ namespace SimpleUdpMediaClient
         {
             try
             {
-                if (data.Length < 33 || !IsFromServerEndPoint())
+                if (data.Length < MediaContinuationPacket.HeaderLengthInOctets || !IsFromServerEndPoint())
                 {
                     return;
                 }
@@ -473,7 +473,7 @@ namespace SimpleUdpMediaClient
         {
             try
             {
-                if (data.Length < 42 || !IsFromServerEndPoint())
+                if (data.Length < ControlPacket.HeaderLengthInOctets || !IsFromServerEndPoint())
                 {
                     return;
                 }
@@ -493,7 +493,7 @@ namespace SimpleUdpMediaClient
         {
             try
             {
-                if (data.Length < 25)
+                if (data.Length < PingPacket.HeaderLengthInOctets)
                 {
                     return;
                 }

@@ -142,7 +142,7 @@ namespace SimpleUdpMediaClient.Packets
             if (packetBytes.Length < HeaderLengthInOctets) throw new ArgumentException("Data length insufficient for headers.");
 
             // Check bytes are compatible with this packet definition
-            if (packetBytes[0] != PacketId) throw new ArgumentException("Incompatible packet type.");
+            if (packetBytes[packetIdHeaderIndex] != PacketId) throw new ArgumentException("Incompatible packet type.");
 
             // Extract headers according to packet definition
             byte[] guid = new byte[16];
