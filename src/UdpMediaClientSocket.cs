@@ -269,7 +269,7 @@ namespace SimpleUdpMediaClient
             socketReceiveEventArgs = new SocketAsyncEventArgs();
             socketReceiveEventArgs.RemoteEndPoint = new IPEndPoint(IPAddress.Any, remotePort);
             socketReceiveEventArgs.SetBuffer(new byte[receiveBufferLength], 0, receiveBufferLength);
-            socketReceiveEventArgs.Completed += new EventHandler<SocketAsyncEventArgs>(ReceiveFinishedHandler); ;
+            socketReceiveEventArgs.Completed += new EventHandler<SocketAsyncEventArgs>(ReceiveFinishedHandler);
         }
 
 
@@ -560,7 +560,6 @@ namespace SimpleUdpMediaClient
             {
                 while (enabled && 
                     !faulted && 
-                    outgoingMediaQueue != null && 
                     outgoingMediaQueue != null)
                 {
                     MediaPacket m = outgoingMediaQueue.Dequeue();

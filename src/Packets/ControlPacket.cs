@@ -188,7 +188,7 @@ namespace SimpleUdpMediaClient.Packets
             Array.Copy(targetGuid, 0, resultBytes, targetGuidHeaderIndex, targetGuid.Length);
 
             // Copy Command
-            resultBytes[commandHeaderIndex] = (byte)command;
+            resultBytes[commandHeaderIndex] = command;
 
             // Copy data if there is any
             if (payloadLength > 0)
